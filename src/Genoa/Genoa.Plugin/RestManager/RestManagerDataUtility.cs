@@ -1,7 +1,6 @@
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Genoa.Agent.Plugin.Common.Utilities;
-using Torritix.Genoa.Agent.Plugin.Common.Utilities.Exceptions;
 
 namespace Torritix.Genoa.Agent.Plugin.RestManager.Utilities
 {
