@@ -75,7 +75,7 @@ namespace Torritix.StandIns
     /// <summary>The device manager: where the backend is, whether the device is registered, and its token.</summary>
     public class StandInDeviceManager : IDeviceManager
     {
-        public const string DeviceRegisteredEventId = "{3FA57730-79B2-4BDB-9A3A-F986625C2EAB}";
+        private const string DeviceRegisteredEventId = "{3FA57730-79B2-4BDB-9A3A-F986625C2EAB}";
         private readonly IAgent agent;
         private int jwtLifespanSeconds = 3600;
 

@@ -33,7 +33,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
             var target = restClient.BaseUrl;
             var proxy = target == null ? null : WebRequest.GetSystemWebProxy().GetProxy(target);
             restClient.Proxy = proxy == null || proxy == target ? null : new WebProxy(proxy);
-            logCtx()?.Trace($"{nameof(ReConfigureSAProxy)}: {target} proxy: {restClient.Proxy?.GetProxy(target)?.ToString() ?? "none"}");
+            logCtx()?.Trace($"{nameof(ReConfigureSAProxy)}: {target} proxy: {(restClient.Proxy == null ? "none" : proxy)}");
         }
     }
 }
