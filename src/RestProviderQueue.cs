@@ -423,16 +423,19 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
                                     Log?.Error($"{nameof(QueueManagementThread)} {QueueName}: Minimum upload interval is greater than maximum upload interval, dropping policy.");
                                     _policyChangedSinceErrorLog = false;
                                 }
-                                // Stagger posting the data
-                                int waitTime = random.Next(Policy.MinUploadIntervalSeconds, Policy.MaxUploadIntervalSeconds);
-                                var uploadTime = DateTime.Now + new TimeSpan(0, 0, waitTime);
-                                Log?.Info($"{nameof(QueueManagementThread)} {QueueName}: Waiting {waitTime} seconds before upload at {uploadTime}");
-                                if (queueEvents[(int)QueueEvents.Shutdown].WaitOne(waitTime * TO_MILLISECONDS))
+                                if (Policy.MaxUploadIntervalSeconds >= Policy.MinUploadIntervalSeconds)
                                 {
-                                    Log.Info($"{nameof(QueueManagementThread)} {QueueName}: Exiting queue thread due to shutdown event");
-                                    break;
+                                    // Stagger posting the data
+                                    int waitTime = random.Next(Policy.MinUploadIntervalSeconds, Policy.MaxUploadIntervalSeconds);
+                                    var uploadTime = DateTime.Now + new TimeSpan(0, 0, waitTime);
+                                    Log?.Info($"{nameof(QueueManagementThread)} {QueueName}: Waiting {waitTime} seconds before upload at {uploadTime}");
+                                    if (queueEvents[(int)QueueEvents.Shutdown].WaitOne(waitTime * TO_MILLISECONDS))
+                                    {
+                                        Log.Info($"{nameof(QueueManagementThread)} {QueueName}: Exiting queue thread due to shutdown event");
+                                        break;
+                                    }
+                                    Log?.Info($"{nameof(QueueManagementThread)} {QueueName}: Finished waiting so perform the upload");
                                 }
-                                Log?.Info($"{nameof(QueueManagementThread)} {QueueName}: Finished waiting so perform the upload");
                             }
 
                             AgentRestRequest request = null;

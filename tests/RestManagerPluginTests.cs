@@ -111,6 +111,16 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
         }
 
         [Fact]
+        public void PolicyWithMaxUploadIntervalBelowTheMinimum_IsDroppedAndTheRequestIsStillSent()
+        {
+            device.Register();
+            ApplyPolicy(1, "{\"Enabled\":true,\"ConnectedDevicesQueuePolicy\":{\"MinUploadIntervalSeconds\":30}}");
+            plugin.QueueRequestAsync(Request(DevicesQueueId, "d1", "{}"));
+
+            Assert.Equal("d1", NextAnswer().RequestId);
+        }
+
+        [Fact]
         public void InventoryQueue_StaysDisabledAndDropsWhatItHolds_WhileTheInventoryPluginIsDisabled()
         {
             inventory.Enabled = false;
