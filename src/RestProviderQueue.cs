@@ -75,7 +75,10 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
         public void Shutdown()
         {
             queueEvents[(int) QueueEvents.Shutdown].Set();
-            Thread.Join();
+            if (Thread.IsAlive)
+            {
+                Thread.Join();
+            }
             SaveData();
         }
 

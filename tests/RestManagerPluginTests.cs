@@ -14,6 +14,7 @@ using Torritix.Client.Framework.Plugin.SecureStorage.Interfaces;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common.Policy;
+using Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues;
 using Torritix.Genoa.Agent.Plugin.RestManager.Utilities;
 using Torritix.StandIns;
 using Xunit;
@@ -136,10 +137,11 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
         }
 
         [Fact]
-        public void QueuedBytePayload_SurvivesARestart_AndIsSentAsAFileOnceTheDeviceRegisters()
+        public void QueuedBytePayload_SurvivesARestart_AndAQueueWhoseThreadNeverStarted_AndIsSentAsAFileOnceTheDeviceRegisters()
         {
             plugin.QueueRequestAsync(Request(PolicyQueueId, "r1", System.Text.Encoding.UTF8.GetBytes("crash-report")));
             Stop();
+            new PolicyQueue(agent, () => new ConsoleLog("REST")).Shutdown();
 
             Start();
             device.Register();
