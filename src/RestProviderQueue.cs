@@ -463,7 +463,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
                                         {
                                             Log?.Error($"{nameof(QueueManagementThread)} {QueueName}: RequestEntityTooLarge! Unable to send failed event ID {request.EventId} request ID {request.RequestId} to Server, dropping from queue");
                                         }
-                                        else if (!QueueRequestAsync(request, true, true))
+                                        else if (!QueueRequestAsync(request, false, true))
                                         {
                                             Log?.Warning($"{nameof(QueueManagementThread)} {QueueName}: Unable to add failed event ID {request.EventId} request ID {request.RequestId} back to the queue");
                                         }

@@ -164,12 +164,13 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
         }
 
         [Fact]
-        public void FailedAnswer_IsSentAgain_ButRequestEntityTooLargeIsDropped()
+        public void FailedAnswer_IsSentAgainAfterTheRetryTimeout_ButRequestEntityTooLargeIsDropped()
         {
             device.Register();
             backend.Status = 500;
             plugin.QueueRequestAsync(Request(PolicyQueueId, "r1", "{}"));
             Assert.True(SpinWait.SpinUntil(() => backend.Received.Count > 0, Timeout));
+            Assert.False(SpinWait.SpinUntil(() => backend.Received.Count > 2, TimeSpan.FromSeconds(2)), "sent again at once");
             backend.Status = 200;
             Assert.Equal(HttpStatusCode.OK, NextAnswer().StatusCode);
 
