@@ -142,8 +142,11 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
                         else
                         {
                             Log?.Info($"{nameof(SaveDataAsync)} {QueueName}: No queue data found.");
-                            return true;
                         }
+                    }
+                    if (secureDataInfo == null)
+                    {
+                        return await DeleteDataAsync();
                     }
                     if (secureDataInfo?.Bytes != null)
                     {

@@ -153,7 +153,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
         }
 
         [Fact]
-        public void SuspendEvent_SavesWhatTheQueuesHold()
+        public void SuspendEvent_SavesWhatTheQueuesHold_UntilItIsSent()
         {
             plugin.QueueRequestAsync(Request(PolicyQueueId, "r1", "{}"));
 
@@ -161,6 +161,11 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
 
             var saved = Directory.GetFiles(folder, "PolicyMgrPostPolicyRequest.cache", SearchOption.AllDirectories);
             Assert.Contains("\"RequestId\":\"r1\"", File.ReadAllText(Assert.Single(saved)));
+
+            device.Register();
+            NextAnswer();
+            Stop();
+            Assert.False(File.Exists(saved[0]), "what was sent would be sent again after a restart");
         }
 
         [Fact]
