@@ -70,7 +70,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
 
         private bool _isWarningLogged { get; set; }
 
-        public IRestManagerRestProvider RestManagerRestProvider { get => _restManagerRestProvider ?? 
+        public IRestManagerRestProvider RestManagerRestProvider { get => _restManagerRestProvider ??= 
                                                                         new RestManagerRestProvider(QueueId, Agent, Log); set => _restManagerRestProvider = value; }
         public void Shutdown()
         {

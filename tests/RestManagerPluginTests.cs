@@ -5,10 +5,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Torritix.Client.Framework.Common;
+using Torritix.Client.Framework.Helper.Logging;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Client.Framework.Plugin.SecureStorage.Interfaces;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
@@ -90,6 +92,10 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
             Assert.True(plugin.QueueRequestSync(request));
             Assert.Equal(HttpStatusCode.OK, request.StatusCode);
             Assert.Equal("{\"received\":\"POST /api/policy/v2\",\"length\":2}", request.Content);
+
+            var logSubscribers = LogSubscribers();
+            Assert.True(plugin.QueueRequestSync(request));
+            Assert.Equal(logSubscribers, LogSubscribers());
         }
 
         [Fact]
@@ -272,6 +278,9 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.Tests
         private string[] InventoryStates() => inventory.Notifications
             .Where(n => n.type == InventoryNotificationType.Inventory)
             .Select(n => ((AgentPluginInfo)n.NotificationPayload).PluginState).ToArray();
+
+        private static int LogSubscribers() =>
+            ((Delegate)typeof(LogNotifier).GetField(nameof(LogNotifier.SubscribeToLogs), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).GetInvocationList().Length;
 
         private AgentRestRequest NextAnswer()
         {
