@@ -132,9 +132,9 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                 try
                 {
                     _log?.Trace($"{nameof(OnPowerBroadcastEvent)}: Plugin is entering into suspension. Loop through our queues and save data.");
-                    foreach (var i_RestProviderQueue in restProviderQueueList)
+                    foreach (var queue in restProviderQueueList)
                     {
-                        i_RestProviderQueue.SaveData();
+                        queue.SaveData();
                     }
                 }
                 catch (Exception ex)
@@ -182,9 +182,9 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         public void OnStopPlugin()
         {
             _log?.Trace($"{nameof(OnStopPlugin)}: Stopping plugin.");
-            foreach (var queueRestProvider in restProviderQueueList)
+            foreach (var queue in restProviderQueueList)
             {
-                queueRestProvider.Shutdown();
+                queue.Shutdown();
             }
 
             SetManagerState(RestManagerPlugin.ManagerState.Stopped);
