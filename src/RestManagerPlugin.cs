@@ -30,10 +30,10 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
     /// <summary>
     /// Represents the REST Manager plugin.
     /// </summary>
-    [Torritix.Client.Framework.Common.Annotations.PluginAttribute("{6D5932FF-4BB6-47E7-B486-D233E7991ABC}", "REST Manager",
+    [Plugin("{6D5932FF-4BB6-47E7-B486-D233E7991ABC}", "REST Manager",
         Version = "1.0")]
-    [Torritix.Client.Framework.Common.PluginRequires(Id = "{04CCC81C-8B54-4133-9312-C8B2E02CB3C2}", Version = "1.0")]
-    [Torritix.Client.Framework.Common.PluginRequires(Id = "{D766AAC8-8BFD-4696-9CBD-5FB5B8354C88}", Version = "1.0")]
+    [PluginRequires(Id = "{04CCC81C-8B54-4133-9312-C8B2E02CB3C2}", Version = "1.0")]
+    [PluginRequires(Id = "{D766AAC8-8BFD-4696-9CBD-5FB5B8354C88}", Version = "1.0")]
     public sealed class RestManagerPlugin : IAgentPlugin, IFrameworkPlugin,
         IRestManager,
         IReceivesPolicy
@@ -67,7 +67,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
 
         private readonly string pluginFileVersion;
 
-        private RestManagerPlugin.ManagerState managerState = RestManagerPlugin.ManagerState.Stopped;
+        private ManagerState managerState = ManagerState.Stopped;
         private readonly object syncObject = new object();
         private readonly IAgent _agent;
         private readonly ISchemaValidator _schemaValidator;
@@ -152,7 +152,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         {
             _log?.Info("REST Manager Plugin starting.");
 
-            SetManagerState(RestManagerPlugin.ManagerState.Starting);
+            SetManagerState(ManagerState.Starting);
 
             _notifier = new InventoryNotifier(_agent, GetAgentPluginInfo(), "{6D5932FF-4BB6-47E7-B486-D233E7991ABC}", () => _log);
 
@@ -169,7 +169,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                 queue.StartThread();
             }
 
-            SetManagerState(RestManagerPlugin.ManagerState.Active);
+            SetManagerState(ManagerState.Active);
 
             NotifyInventory();
 
@@ -187,7 +187,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                 queue.Shutdown();
             }
 
-            SetManagerState(RestManagerPlugin.ManagerState.Stopped);
+            SetManagerState(ManagerState.Stopped);
 
             if (_agent.State == AgentState.Running)
             {
@@ -334,7 +334,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         /// </summary>
         /// <param name="state">The ManagerState.</param>
         /// <returns>A string representing the manager state.</returns>
-        private static string GetManagerStateString(RestManagerPlugin.ManagerState state)
+        private static string GetManagerStateString(ManagerState state)
         {
             switch (state)
             {
