@@ -95,8 +95,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                 var assembly = Assembly.GetExecutingAssembly();
                 if (assembly.Location != null)
                 {
-                    var vi = FileVersionInfo.GetVersionInfo(assembly.Location);
-                    pluginFileVersion = vi.FileVersion;
+                    pluginFileVersion = FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion;
                 }
 
                 _restManagerDataUtility = new RestManagerDataUtility(_agent, _log);
@@ -423,8 +422,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
 
                         if (deviceManager != null)
                         {
-                            var lifespan = restManagerPolicy.JwtLifespan;
-                            deviceManager.SetJwtExpiry(lifespan);
+                            deviceManager.SetJwtExpiry(restManagerPolicy.JwtLifespan);
                         }
                         else
                         {
@@ -432,7 +430,6 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                                 $"{nameof(HandlePolicies)} - Could not locate DeviceManager to update JWT lifespan from policy");
                         }
 
-                        var enabled = restManagerPolicy.Enabled;
                         foreach (var queue in restProviderQueueList)
                         {
                             switch (queue)
@@ -455,7 +452,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                                     break;
                             }
 
-                            queue.SetEnabledState(enabled);
+                            queue.SetEnabledState(restManagerPolicy.Enabled);
                         }
 
                         lock (syncObject)
@@ -493,11 +490,10 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         /// </summary>
         private void NotifyInventory()
         {
-            var agentPluginInfo = GetAgentPluginInfo();
             var inventoryNotification = new InventoryNotification
             {
                 type = InventoryNotificationType.Inventory,
-                NotificationPayload = agentPluginInfo
+                NotificationPayload = GetAgentPluginInfo()
             };
 
             _notifier?.NotifyInventoryPlugin(inventoryNotification);

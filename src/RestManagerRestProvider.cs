@@ -184,8 +184,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
                 return;
             }
 
-            var logLevel = e.EntryType;
-            Logger?.Write(logLevel, e.Log);
+            Logger?.Write(e.EntryType, e.Log);
         }
 
         private void SetBaseUri()

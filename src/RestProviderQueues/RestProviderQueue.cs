@@ -395,8 +395,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
                     return false;
                 }
 
-                var registered = IsRegistered();
-                if (!registered)
+                if (!IsRegistered())
                 {
                     return false;
                 }
@@ -417,8 +416,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager.RestProviderQueues
             {
                 try
                 {
-                    var isRegistered = IsRegistered();
-                    if (isRegistered)
+                    if (IsRegistered())
                     {
                         if (_isEnabled)
                         {
