@@ -153,7 +153,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
 
             SetManagerState(ManagerState.Starting);
 
-            _notifier = new InventoryNotifier(_agent, GetAgentPluginInfo(), "{6D5932FF-4BB6-47E7-B486-D233E7991ABC}", () => _log);
+            _notifier = new InventoryNotifier(_agent, GetAgentPluginInfo(), PluginLookup.RestManager.Guid, () => _log);
 
             var policyQueue = new PolicyQueue(_agent, () => _log);
             policyQueue.SetEnabledState(true);
