@@ -221,7 +221,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         /// <summary>
         /// Send a request to the rest api asynchronously. This method returns immediately.
         /// </summary>
-        /// <param name="agentRestRequest">The s request.</param>
+        /// <param name="agentRestRequest">The REST request.</param>
         public void QueueRequestAsync(AgentRestRequest agentRestRequest)
         {
             ValidationUtils.ThrowIfArgumentNull(agentRestRequest, nameof(agentRestRequest));
@@ -244,7 +244,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestManager
         /// <summary>
         /// Send a request to the rest api in the current thread. This method will stall until the work is done.
         /// </summary>
-        /// <param name="agentRestRequest">The s request.</param>
+        /// <param name="agentRestRequest">The REST request.</param>
         public bool QueueRequestSync(AgentRestRequest agentRestRequest)
         {
             ValidationUtils.ThrowIfArgumentNull(agentRestRequest, nameof(agentRestRequest));
